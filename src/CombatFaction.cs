@@ -1,0 +1,5 @@
+public enum CombatFaction
+{
+    Player,
+    Enemy
+}

@@ -1,0 +1,14 @@
+namespace TheLastPotion.Progress
+{
+    /// <summary>
+    /// Результат покупки улучшения или припасов.
+    /// </summary>
+    public enum UpgradePurchaseResult
+    {
+        Success,
+        AlreadyMaxed,
+        NotEnoughGold,
+        InventoryFull,
+        InvalidAmount
+    }
+}

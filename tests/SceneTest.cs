@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using StandIn;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Each test starts from a new scene and a temporary persistentDataPath. Objects are made as a scene
+/// load makes them: inactive, fields set, then activated.
+/// </summary>
+public abstract class SceneTest : IDisposable
+{
+    protected readonly StringWriter Log = new StringWriter();
+    private readonly TextWriter console = Console.Out;
+
+    protected SceneTest()
+    {
+        Host.NewScene("Hub");
+        Host.PersistentDataPath = Path.Combine(Path.GetTempPath(), "tlp-tests-" + Guid.NewGuid().ToString("N"));
+        Console.SetOut(Log);
+    }
+
+    public void Dispose()
+    {
+        Console.SetOut(console);
+        Host.NewScene("Empty");
+        if (Directory.Exists(Host.PersistentDataPath))
+        {
+            Directory.Delete(Host.PersistentDataPath, true);
+        }
+    }
+
+    /// <summary>
+    /// A component on a new object (or on the given one), its fields set in name, value pairs before
+    /// its Awake.
+    /// </summary>
+    protected static T Add<T>(string name, params object[] fields) where T : Component =>
+        Add<T>(new GameObject(name), fields);
+
+    protected static T Add<T>(GameObject go, params object[] fields) where T : Component
+    {
+        bool active = go.activeSelf;
+        go.SetActive(false);
+        T component = go.AddComponent<T>();
+        for (int i = 0; i < fields.Length; i += 2)
+        {
+            Host.Set(component, (string)fields[i], fields[i + 1]);
+        }
+
+        go.SetActive(active);
+        return component;
+    }
+
+    protected static GameObject Child(string name, Component parent, Vector3 position = default)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        go.transform.position = position;
+        return go;
+    }
+
+    protected static DialogueData Dialogue(string id, bool advanceOnInteract, params string[] lines)
+    {
+        DialogueData dialogue = ScriptableObject.CreateInstance<DialogueData>();
+        Host.Set(dialogue, "dialogueId", id);
+        Host.Set(dialogue, "speakerName", "Тесса");
+        Host.Set(dialogue, "lockPlayer", true);
+        Host.Set(dialogue, "advanceOnInteract", advanceOnInteract);
+        Host.Set(dialogue, "lines", lines);
+        return dialogue;
+    }
+
+    protected static void Frames(int count, float deltaTime = 1f / 60f)
+    {
+        for (int i = 0; i < count; i++)
+        {
+            Host.Frame(deltaTime);
+        }
+    }
+
+    /// <summary>
+    /// Presses E and runs the frame that reads it.
+    /// </summary>
+    protected static void PressE()
+    {
+        Host.Press(Keyboard.current.eKey);
+        Host.Frame();
+    }
+}
