@@ -26,11 +26,8 @@ public class AlchemistQuestGiverTests : SceneTest
             progress.MarkHubTutorialCompleted();
         }
 
-        player = Add<PlayerInputReader>("Player");
-        Add<PlayerStoryLock>(player.gameObject);
-        Add<PlayerMovement>(player.gameObject);
-        line = Add<TMP_Text>("Line");
-        Add<DialogueUI>("UI", "root", new GameObject("Panel"), "speakerText", Add<TMP_Text>("S"), "lineText", line);
+        player = Player();
+        line = DialoguePanel(new GameObject("Panel"));
         runner = Add<DialogueRunner>("Runner");
         prompt = new GameObject("Prompt");
         IntUnityEvent reward = new IntUnityEvent();

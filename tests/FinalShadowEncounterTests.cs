@@ -54,7 +54,7 @@ public class FinalShadowEncounterTests : SceneTest
         drink = player.AddComponent<PotionDrinkSequenceController>();
         StoryPotionInventory inventory = player.AddComponent<StoryPotionInventory>();
         panel = new GameObject("Panel");
-        Add<DialogueUI>("DialogueUI", "root", panel, "speakerText", Add<TextMeshProUGUI>("Speaker"), "lineText", Add<TextMeshProUGUI>("Line"));
+        DialoguePanel(panel);
         prompt = Add<TextMeshProUGUI>("Prompt");
         prompt.gameObject.SetActive(false);
         blocker = new GameObject("Blocker");

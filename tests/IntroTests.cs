@@ -18,10 +18,8 @@ public class IntroTests : SceneTest
     private void Build()
     {
         progress = Add<ProgressManager>("PM", "loadSaveOnAwake", false);
-        storyLock = Add<PlayerStoryLock>("Player");
-        Add<PlayerInputReader>(storyLock.gameObject);
-        line = Add<TMP_Text>("Line");
-        Add<DialogueUI>("UI", "root", new GameObject("Panel"), "speakerText", Add<TMP_Text>("S"), "lineText", line);
+        storyLock = Player().GetComponent<PlayerStoryLock>();
+        line = DialoguePanel(new GameObject("Panel"));
         DialogueData opening = Dialogue("open", true, "Привет");
         Host.Set(opening, "lockPlayer", false);
         spot = new GameObject("Spot").transform;

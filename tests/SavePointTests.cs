@@ -55,10 +55,7 @@ public class SavePointTests : SceneTest
         message = Add<TextMeshProUGUI>(Child("Message", ui.transform));
         Add<SaveNotificationUI>(ui, "messageText", message, "displaySeconds", 1f);
 
-        PlayerMovement movement = Add<PlayerMovement>("Player");
-        Add<PlayerInputReader>(movement.gameObject);
-        Add<PlayerStoryLock>(movement.gameObject);
-        player = Add<BoxCollider>(Child("Body", movement));
+        player = Add<BoxCollider>(Child("Body", Player()));
 
         GameObject go = new GameObject("SavePoint");
         go.AddComponent<BoxCollider>();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using StandIn;
+using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -60,6 +61,27 @@ public abstract class SceneTest : IDisposable
         go.transform.SetParent(parent.transform, false);
         go.transform.position = position;
         return go;
+    }
+
+    /// <summary>
+    /// The player as the scene has it: input reader, story lock and movement.
+    /// </summary>
+    protected static PlayerInputReader Player()
+    {
+        PlayerInputReader input = Add<PlayerInputReader>("Player");
+        Add<PlayerStoryLock>(input.gameObject);
+        Add<PlayerMovement>(input.gameObject);
+        return input;
+    }
+
+    /// <summary>
+    /// The dialogue panel on the given root; returns its line text.
+    /// </summary>
+    protected static TMP_Text DialoguePanel(GameObject root)
+    {
+        TMP_Text line = Add<TextMeshProUGUI>("Line");
+        Add<DialogueUI>("DialogueUI", "root", root, "speakerText", Add<TextMeshProUGUI>("Speaker"), "lineText", line);
+        return line;
     }
 
     protected static DialogueData Dialogue(string id, bool advanceOnInteract, params string[] lines)

@@ -23,11 +23,9 @@ public class TessaHubGuideTests : SceneTest
             progress.MarkHubTutorialCompleted();
         }
 
-        player = Add<PlayerInputReader>("Player");
-        Add<PlayerStoryLock>(player.gameObject);
+        player = Player();
         player.transform.position = new Vector3(50f, 0f, 50f);
-        line = Add<TMP_Text>("Line");
-        Add<DialogueUI>("UI", "root", new GameObject("Panel"), "speakerText", Add<TMP_Text>("S"), "lineText", line);
+        line = DialoguePanel(new GameObject("Panel"));
         Vector3[] at = { new Vector3(10f, 0f, 0f), new Vector3(10f, 0f, 10f), new Vector3(0f, 0f, 10f), new Vector3(-5f, 0f, 0f) };
         for (int i = 0; i < 4; i++)
         {

@@ -22,8 +22,7 @@ public class UpgradeStationTests : SceneTest
         player.AddComponent<BoxCollider>();
         prompt = Add<TextMeshProUGUI>("InteractPrompt").gameObject;
         panel = new GameObject("Panel");
-        line = Add<TextMeshProUGUI>("Line");
-        Add<DialogueUI>("DialogueUI", "root", panel, "speakerText", Add<TextMeshProUGUI>("Speaker"), "lineText", line);
+        line = DialoguePanel(panel);
         window = Add<UpgradeWindowController>("Window");
         UpgradeStationInteractor station = Add<UpgradeStationInteractor>("Station", "stationType", type);
         Frames(1);
