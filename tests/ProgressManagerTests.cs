@@ -21,7 +21,7 @@ public class ProgressManagerTests : SceneTest
     private static void WriteSave(ProgressSaveData data)
     {
         Directory.CreateDirectory(Host.PersistentDataPath);
-        File.WriteAllText(SaveFile, JsonUtility.ToJson(data));
+        File.WriteAllText(SaveFile, JsonUtility.ToJson(data, false));
     }
 
     [Fact]

@@ -26,7 +26,6 @@ namespace UnityEngine
     {
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
@@ -38,13 +37,8 @@ namespace UnityEngine
                 return;
             }
 
-            linearVelocity += mode switch
-            {
-                ForceMode.Impulse => force / mass,
-                ForceMode.VelocityChange => force,
-                ForceMode.Acceleration => force * Time.deltaTime,
-                _ => force * Time.deltaTime / mass
-            };
+            // A mass of 1: an impulse changes the velocity by the force itself.
+            linearVelocity += mode == ForceMode.Impulse || mode == ForceMode.VelocityChange ? force : force * Time.deltaTime;
         }
     }
 
@@ -79,15 +73,11 @@ namespace UnityEngine
     {
         public bool isPlaying { get; private set; }
 
-        public void Play(bool withChildren = true) => SetPlaying(true, withChildren);
-
-        public void Stop(bool withChildren = true) => SetPlaying(false, withChildren);
-
-        private void SetPlaying(bool playing, bool withChildren)
+        public void Play(bool withChildren = true)
         {
             foreach (ParticleSystem system in withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this })
             {
-                system.isPlaying = playing;
+                system.isPlaying = true;
             }
         }
     }
@@ -117,8 +107,6 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
 
         public void Play() => isPlaying = clip != null;
-
-        public void Stop() => isPlaying = false;
 
         /// <summary>
         /// A one-shot object at the position, removed when the clip has played.
@@ -183,7 +171,6 @@ namespace UnityEngine
         }
 
         public void SetTrigger(string name) => Set(name, AnimatorControllerParameterType.Trigger, true);
-        public void ResetTrigger(string name) => Set(name, AnimatorControllerParameterType.Trigger, false);
         public void SetBool(string name, bool value) => Set(name, AnimatorControllerParameterType.Bool, value);
         public void SetFloat(string name, float value) => Set(name, AnimatorControllerParameterType.Float, value);
 

@@ -50,8 +50,6 @@ namespace UnityEngine
             Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
         };
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-
         public static string ToJson(object obj, bool prettyPrint) =>
             obj == null ? string.Empty : JsonSerializer.Serialize(obj, obj.GetType(), Options(prettyPrint));
 

@@ -12,10 +12,6 @@ namespace UnityEngine
         internal bool activeSelfField = true;
         internal bool keptOnLoad;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -26,7 +22,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
         public bool activeSelf => activeSelfField;
 
         public bool activeInHierarchy =>
@@ -83,8 +78,6 @@ namespace UnityEngine
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
 
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
@@ -152,8 +145,6 @@ namespace UnityEngine
 
         public bool CompareTag(string tagName) => owner.CompareTag(tagName);
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
@@ -270,18 +261,12 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Transform parent
         {
             get => parentField;
             set => SetParent(value, true);
         }
-
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 

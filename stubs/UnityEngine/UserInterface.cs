@@ -95,16 +95,6 @@ namespace UnityEngine.UI
             }
         }
     }
-
-    public class Button : MonoBehaviour
-    {
-        [Serializable]
-        public class ButtonClickedEvent : UnityEvent
-        {
-        }
-
-        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
-    }
 }
 
 namespace TMPro
