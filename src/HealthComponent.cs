@@ -18,18 +18,13 @@ public sealed class HealthComponent : MonoBehaviour, IDamageable
 
     public void TakeDamage(DamageInfo damageInfo)
     {
-        ApplyDamage(damageInfo.Amount);
-    }
-
-    public void TakeDamage(int amount)
-    {
-        ApplyDamage(amount);
+        TakeDamage(damageInfo.Amount);
     }
 
     /// <summary>
     /// Health never drops below 0, and reaching 0 destroys the whole object once.
     /// </summary>
-    private void ApplyDamage(int amount)
+    public void TakeDamage(int amount)
     {
         if (currentHealth <= 0 || amount <= 0)
         {

@@ -43,9 +43,7 @@ public sealed class PauseMenuController : MonoBehaviour
 
     private void Pause()
     {
-        pausedHere = true;
-        IsPaused = true;
-        Time.timeScale = 0f;
+        SetPaused(true);
 
         if (menuRoot != null)
         {
@@ -58,9 +56,7 @@ public sealed class PauseMenuController : MonoBehaviour
     /// </summary>
     public void Resume()
     {
-        pausedHere = false;
-        IsPaused = false;
-        Time.timeScale = 1f;
+        SetPaused(false);
 
         if (menuRoot != null)
         {
@@ -75,13 +71,16 @@ public sealed class PauseMenuController : MonoBehaviour
     /// </summary>
     private void OnDisable()
     {
-        if (!pausedHere)
+        if (pausedHere)
         {
-            return;
+            SetPaused(false);
         }
+    }
 
-        pausedHere = false;
-        IsPaused = false;
-        Time.timeScale = 1f;
+    private void SetPaused(bool paused)
+    {
+        pausedHere = paused;
+        IsPaused = paused;
+        Time.timeScale = paused ? 0f : 1f;
     }
 }

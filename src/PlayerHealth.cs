@@ -29,22 +29,15 @@ public sealed class PlayerHealth : MonoBehaviour, IDamageable
             return;
         }
 
-        SetHealth(currentHealth - amount, maxHealth);
+        RestoreProgress(currentHealth - amount, maxHealth);
     }
 
     /// <summary>
     /// Clamped as ProgressManager.SetHealth does: the maximum is at least 1 and the current value
-    /// lies between 0 and the maximum.
+    /// lies between 0 and the maximum. OnDeath is raised whenever health goes from above 0 to 0,
+    /// by damage or by a restore.
     /// </summary>
     public void RestoreProgress(int current, int max)
-    {
-        SetHealth(current, max);
-    }
-
-    /// <summary>
-    /// OnDeath is raised whenever health goes from above 0 to 0, by damage or by a restore.
-    /// </summary>
-    private void SetHealth(int current, int max)
     {
         bool wasAlive = currentHealth > 0;
         maxHealth = Mathf.Max(1, max);
