@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using StandIn;
 
 namespace UnityEngine
@@ -71,6 +72,7 @@ namespace UnityEngine
             Component component = (Component)Activator.CreateInstance(type, true);
             component.owner = this;
             component.sequence = ++Engine.sequence;
+            component.executionOrder = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
             components.Add(component);
             return component;
         }
@@ -127,6 +129,7 @@ namespace UnityEngine
     {
         internal GameObject owner;
         internal int sequence;
+        internal int executionOrder;
 
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
