@@ -22,19 +22,13 @@ public class PlayerCrossbowShooterTests : SceneTest
     private static ArrowProjectile[] Shots() =>
         Object.FindObjectsByType<ArrowProjectile>(FindObjectsSortMode.None).Where(a => a.name == "Arrow(Clone)").ToArray();
 
-    private static void Fire(float deltaTime = 1f / 60f)
-    {
-        Host.Press(Mouse.current.leftButton);
-        Host.Frame(deltaTime);
-    }
-
     [Fact]
     public void ShotSpendsAnArrowAndLaunchesOneForward()
     {
         PlayerCrossbowShooter shooter = Shooter();
         int reported = -1;
         shooter.OnAmmoChanged += ammo => reported = ammo;
-        Fire();
+        Press(Mouse.current.leftButton);
         ArrowProjectile arrow = Assert.Single(Shots());
         Assert.Equal((23, 23), (shooter.CurrentAmmo, reported));
         Assert.True(arrow.GetComponent<Rigidbody>().linearVelocity == new Vector3(10f, 0f, 0f));
@@ -50,9 +44,9 @@ public class PlayerCrossbowShooterTests : SceneTest
         PlayerCrossbowShooter shooter = Shooter();
         shooter.ApplyUpgradeProgress(damage, reload, 0);
         HealthComponent enemy = Add<HealthComponent>("Enemy", "maxHealth", 30);
-        Fire();
+        Press(Mouse.current.leftButton);
         Shots()[0].SendMessage("OnTriggerEnter", enemy.gameObject.AddComponent<BoxCollider>());
-        Fire(0.8f);
+        Press(Mouse.current.leftButton, 0.8f);
         Host.Frame();
         Assert.Equal(damage, enemy == null);
         Assert.Equal(reload ? 22 : 23, shooter.CurrentAmmo);
@@ -62,13 +56,13 @@ public class PlayerCrossbowShooterTests : SceneTest
     public void NoShotWithoutAmmoDuringReloadOrUnderTheStoryLock()
     {
         PlayerCrossbowShooter shooter = Shooter();
-        Fire();
-        Fire(0.5f);
+        Press(Mouse.current.leftButton);
+        Press(Mouse.current.leftButton, 0.5f);
         storyLock.PushLock();
-        Fire(1f);
+        Press(Mouse.current.leftButton, 1f);
         storyLock.PopLock();
         shooter.SetAmmo(0);
-        Fire(1f);
+        Press(Mouse.current.leftButton, 1f);
         Assert.Single(Shots());
         Assert.Equal(0, shooter.CurrentAmmo);
     }

@@ -4,6 +4,7 @@ using StandIn;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -104,11 +105,13 @@ public abstract class SceneTest : IDisposable
     }
 
     /// <summary>
-    /// Presses E and runs the frame that reads it.
+    /// Presses the button and runs the frame that reads it.
     /// </summary>
-    protected static void PressE()
+    protected static void Press(ButtonControl button, float deltaTime = 1f / 60f)
     {
-        Host.Press(Keyboard.current.eKey);
-        Host.Frame();
+        Host.Press(button);
+        Host.Frame(deltaTime);
     }
+
+    protected static void PressE() => Press(Keyboard.current.eKey);
 }

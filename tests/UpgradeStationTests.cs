@@ -34,12 +34,6 @@ public class UpgradeStationTests : SceneTest
         station.gameObject.SendMessage(message, player.GetComponent<BoxCollider>());
     }
 
-    private static void PressEscape()
-    {
-        Host.Press(Keyboard.current.escapeKey);
-        Host.Frame();
-    }
-
     [Fact]
     public void BlacksmithGreetsOnceThenOpensTheShop()
     {
@@ -91,13 +85,13 @@ public class UpgradeStationTests : SceneTest
         Assert.False(menu.activeSelf);
         Trigger(station, "OnTriggerEnter");
 
-        PressEscape();
+        Press(Keyboard.current.escapeKey);
         Assert.True(PauseMenuController.IsPaused);
         Assert.True(menu.activeSelf);
         Assert.Equal(0f, Time.timeScale);
         PressE();
         Assert.False(UpgradeWindowController.IsAnyOpen);
-        PressEscape();
+        Press(Keyboard.current.escapeKey);
         Assert.False(PauseMenuController.IsPaused);
         Assert.False(menu.activeSelf);
         Assert.Equal(1f, Time.timeScale);
