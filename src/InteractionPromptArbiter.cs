@@ -4,10 +4,11 @@ using UnityEngine;
 
 /// <summary>
 /// Decides which of several interaction prompts is on screen. Of the owners asking, the one with
-/// the highest priority (the earliest on a tie) shows its root with its message and the other
-/// asking owners' roots are hidden; the root the arbiter showed last is hidden once nobody asks
-/// for it. Roots nobody asks for are otherwise left alone, so a Hide every frame does not fight
-/// other scripts over a shared prompt. Destroyed owners drop out.
+/// the highest priority (the earliest on a tie) shows its root (the text's own object when no root
+/// is given) with its message and the other asking owners' roots are hidden; the root the arbiter
+/// showed last is hidden once nobody asks for it. Roots nobody asks for are otherwise left alone,
+/// so a Hide every frame does not fight other scripts over a shared prompt. Destroyed owners drop
+/// out.
 /// </summary>
 public static class InteractionPromptArbiter
 {
@@ -33,7 +34,7 @@ public static class InteractionPromptArbiter
         }
 
         request.Priority = priority;
-        request.Root = root;
+        request.Root = root != null ? root : text != null ? text.gameObject : null;
         request.Text = text;
         request.Message = message;
         Refresh();

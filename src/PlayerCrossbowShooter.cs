@@ -3,8 +3,9 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 
 /// <summary>
-/// A left mouse press, with arrows left, the reload time passed and the story lock free, spends
-/// one arrow and launches a copy of the arrow prefab along the fire point's forward axis.
+/// A left mouse press, with arrows left, the reload time passed, the story lock free and no
+/// upgrade window or pause menu open, spends one arrow and launches a copy of the arrow prefab
+/// along the fire point's forward axis.
 /// </summary>
 [DisallowMultipleComponent]
 public sealed class PlayerCrossbowShooter : MonoBehaviour
@@ -67,7 +68,9 @@ public sealed class PlayerCrossbowShooter : MonoBehaviour
             return;
         }
 
-        if (playerStoryLock != null && playerStoryLock.IsInteractionLocked)
+        if ((playerStoryLock != null && playerStoryLock.IsInteractionLocked) ||
+            UpgradeWindowController.IsAnyOpen ||
+            PauseMenuController.IsPaused)
         {
             return;
         }

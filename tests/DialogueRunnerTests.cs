@@ -146,6 +146,11 @@ public class DialogueRunnerTests : SceneTest
         Assert.Equal("a", ta.text);
         InteractionPromptArbiter.Hide(a);
         Assert.False(a.activeSelf || b.activeSelf);
+        InteractionPromptArbiter.Show(a, 10, null, tb, "c");
+        Assert.True(tb.gameObject.activeSelf);
+        Assert.Equal("c", tb.text);
+        InteractionPromptArbiter.Hide(a);
+        Assert.False(tb.gameObject.activeSelf);
     }
 
     [Fact]

@@ -80,6 +80,9 @@ public class FinalShadowEncounterTests : SceneTest
         return encounter;
     }
 
+    /// <summary>
+    /// Without the voice dialogue, the run goes on one frame after its activation.
+    /// </summary>
     private FinalShadowEncounterController QuickEncounter(params object[] extra) =>
         Encounter(new List<object>(extra) { "unknownVoiceDialogue", null, "waitForInputBeforeFinalPotion", false }.ToArray());
 
@@ -171,6 +174,7 @@ public class FinalShadowEncounterTests : SceneTest
         ProgressManager manager = Progress(2);
         FinalShadowEncounterController encounter = QuickEncounter("requireActiveQuest", false);
         encounter.ActivateFromTrigger(player);
+        Host.Frame();
         Assert.Equal(new[] { S.Activated, S.UnknownVoiceDialogue, S.Interrupted }, states);
         Assert.False(drink.IsDrinking);
         Assert.False(storyLock.IsInteractionLocked);
@@ -185,6 +189,7 @@ public class FinalShadowEncounterTests : SceneTest
         Progress(3);
         FinalShadowEncounterController encounter = QuickEncounter("fogDelay", 0f);
         encounter.ActivateFromTrigger(player);
+        Host.Frame();
         Assert.True(drink.IsDrinking);
         if (battleStarted)
         {
@@ -206,6 +211,7 @@ public class FinalShadowEncounterTests : SceneTest
         Progress(3);
         FinalShadowEncounterController encounter = QuickEncounter("releasePlayerAfterSpawnRequest", false);
         encounter.ActivateFromTrigger(player);
+        Host.Frame();
         Frames(3, 1f);
         Assert.Equal(S.FinalBattlePending, encounter.State);
         Assert.True(shadow.activeSelf && fog.activeSelf && storyLock.IsInteractionLocked);

@@ -53,7 +53,7 @@ public class PlayerCrossbowShooterTests : SceneTest
     }
 
     [Fact]
-    public void NoShotWithoutAmmoDuringReloadOrUnderTheStoryLock()
+    public void NoShotWithoutAmmoDuringReloadUnderTheStoryLockInTheShopOrPaused()
     {
         PlayerCrossbowShooter shooter = Shooter();
         Press(Mouse.current.leftButton);
@@ -61,6 +61,15 @@ public class PlayerCrossbowShooterTests : SceneTest
         storyLock.PushLock();
         Press(Mouse.current.leftButton, 1f);
         storyLock.PopLock();
+        UpgradeWindowController window = Add<UpgradeWindowController>("Window");
+        window.Open(Add<UpgradeStationInteractor>("Workbench"));
+        Press(Mouse.current.leftButton);
+        window.Close();
+        Add<PauseMenuController>("Pause");
+        Press(Keyboard.current.escapeKey);
+        Press(Mouse.current.leftButton);
+        Press(Keyboard.current.escapeKey);
+        Assert.Equal(23, shooter.CurrentAmmo);
         shooter.SetAmmo(0);
         Press(Mouse.current.leftButton, 1f);
         Assert.Single(Shots());

@@ -15,7 +15,7 @@ public class TessaHubGuideTests : SceneTest
     private TessaHubGuide tessa;
     private readonly Transform[] points = new Transform[4];
 
-    private void Build(bool hubDone)
+    private void Build(bool hubDone, bool campDialogue = true)
     {
         progress = Add<ProgressManager>("PM", "loadSaveOnAwake", false);
         if (hubDone)
@@ -43,7 +43,7 @@ public class TessaHubGuideTests : SceneTest
         tessa = Add<TessaHubGuide>(go, "alchemistPoint", points[0], "blacksmithPoint", points[1], "campPoint", points[2],
             "readingPoint", points[3], "openingDialogue", Dialogue("o", true, "o"), "controlsMessage", Dialogue("c", true, "c"),
             "alchemistPointDialogue", Dialogue("a", true, "a"), "blacksmithPointDialogue", Dialogue("b", true, "b"),
-            "campPointDialogue", Dialogue("k", true, "k"), "closedBookObject", closedBook, "openBookObject", openBook,
+            "campPointDialogue", campDialogue ? Dialogue("k", true, "k") : null, "closedBookObject", closedBook, "openBookObject", openBook,
             "interactionPromptRoot", prompt, "interactionPromptText", promptText);
         Frames(2);
     }
@@ -94,6 +94,25 @@ public class TessaHubGuideTests : SceneTest
         Until(() => tessa.State == TessaGuideState.Reading);
         Assert.True(Vector3.Distance(tessa.transform.position, points[3].position) < 0.7f);
         Assert.True(openBook.activeSelf && !closedBook.activeSelf);
+    }
+
+    [Fact]
+    public void TourWithAPointDialogueUnsetStillEndsReading()
+    {
+        Build(false, false);
+        tessa.PlayOpeningSequence();
+        PressE();
+        PressE();
+        for (int i = 0; i < 3; i++)
+        {
+            Until(() => tessa.State == TessaGuideState.WaitingForPlayer);
+            Near(3.4f);
+            Frames(1);
+            PressE();
+        }
+
+        Until(() => tessa.State == TessaGuideState.Reading);
+        Assert.True(progress.HubTutorialCompleted);
     }
 
     [Fact]
