@@ -194,6 +194,20 @@ public sealed class FinalShadowEncounterController : MonoBehaviour
             return;
         }
 
+        // The routine is stopped as in InterruptEncounter, so it cannot set a later state over
+        // Completed; the prompt and fog it would have hidden are hidden here.
+        if (activeRoutine != null)
+        {
+            StopCoroutine(activeRoutine);
+            activeRoutine = null;
+        }
+
+        HideFinalPotionPrompt();
+        if (fogObject != null)
+        {
+            fogObject.SetActive(false);
+        }
+
         // The lock is released before the state change so that listeners on Completed already see
         // a free player.
         ReleasePlayerLockIfNeeded();
@@ -219,6 +233,7 @@ public sealed class FinalShadowEncounterController : MonoBehaviour
 
         dialogueRunner?.StopDialogue();
         playerDrinkSequence?.InterruptDrink();
+        HideFinalPotionPrompt();
 
         // Once the battle has started, the shadow belongs to the battle and is left visible.
         // Before that, the placeholder is hidden again.

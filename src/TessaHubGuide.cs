@@ -407,7 +407,11 @@ public sealed class TessaHubGuide : MonoBehaviour
         if (activeRoutine != null)
             return;
 
-        activeRoutine = StartCoroutine(ArrivalRoutine());
+        Coroutine routine = StartCoroutine(ArrivalRoutine());
+        // With no arrival delay the routine has already ended and moved the state on; its handle
+        // is kept only while it still runs.
+        if (State == TessaGuideState.MovingToTourPoint || State == TessaGuideState.MovingToReadingPoint)
+            activeRoutine = routine;
     }
 
     private IEnumerator ArrivalRoutine()
@@ -822,6 +826,20 @@ public sealed class TessaHubGuide : MonoBehaviour
             Destroy(builtInReadingDialogue);
             builtInReadingDialogue = null;
         }
+    }
+
+    private void OnEnable()
+    {
+        // OnDisable stopped the routine of a dialogue step. Its dialogue is stopped too, and the
+        // step plays again from the start.
+        if (State != TessaGuideState.OpeningDialogue && State != TessaGuideState.TourPointDialogue)
+            return;
+
+        dialogueRunner.StopDialogue();
+        if (State == TessaGuideState.OpeningDialogue)
+            activeRoutine = StartCoroutine(OpeningSequenceRoutine());
+        else
+            State = TessaGuideState.WaitingForPlayer;
     }
 
     private void OnDisable()

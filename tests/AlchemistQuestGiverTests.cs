@@ -4,6 +4,7 @@ using TheLastPotion.Progress;
 using TMPro;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.Events;
 using Xunit;
 
 public class AlchemistQuestGiverTests : SceneTest
@@ -15,6 +16,7 @@ public class AlchemistQuestGiverTests : SceneTest
     private AlchemistQuestGiver giver;
     private GameObject prompt;
     private readonly List<int> gold = new List<int>();
+    private int started, finished;
 
     private static DialogueData D(string id) => Dialogue(id, true, id);
 
@@ -32,11 +34,15 @@ public class AlchemistQuestGiverTests : SceneTest
         prompt = new GameObject("Prompt");
         IntUnityEvent reward = new IntUnityEvent();
         reward.AddListener(gold.Add);
+        UnityEvent onStarted = new UnityEvent(), onFinished = new UnityEvent();
+        onStarted.AddListener(() => started++);
+        onFinished.AddListener(() => finished++);
         giver = Add<AlchemistQuestGiver>("Alchemist", "firstQuestDialogue", D("first"),
             "waitingForDeliveryDialogues", new[] { D("w0"), D("w1"), D("w2"), D("w3") },
             "returnAndNextQuestDialogues", new[] { D("r0"), D("r1"), D("r2") },
             "finalQuestTurnInDialogue", D("r3"), "allQuestsCompletedDialogue", D("all"),
-            "interactionPromptRoot", prompt, "onGoldRewardReceived", reward);
+            "interactionPromptRoot", prompt, "onGoldRewardReceived", reward,
+            "onConversationStarted", onStarted, "onConversationFinished", onFinished);
         At(1f);
     }
 
@@ -61,6 +67,12 @@ public class AlchemistQuestGiverTests : SceneTest
         At(2.1f);
         Frames(1);
         Assert.True(prompt.activeSelf);
+        DialogueData busy = Dialogue("busy", false, "busy");
+        Host.Set(busy, "lockPlayer", false);
+        runner.TryStartDialogue(busy, null);
+        PressE();
+        Assert.Equal((false, 1, 1), (giver.IsConversationActive, started, finished));
+        runner.StopDialogue();
         Talk("first");
         Assert.Equal(QuestPhase.DeliverPotion, progress.CurrentQuestPhase);
         Talk("w0");
@@ -76,6 +88,7 @@ public class AlchemistQuestGiverTests : SceneTest
         Assert.True(progress.AllQuestsCompleted);
         Talk("all");
         Assert.Equal(4, gold.Count);
+        Assert.Equal((8, 8), (started, finished));
     }
 
     [Fact]

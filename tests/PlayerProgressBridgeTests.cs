@@ -65,6 +65,9 @@ public class PlayerProgressBridgeTests : SceneTest
         health.TakeDamage(10);
         Assert.InRange(Saved.AbilityRecoveryDelayRemaining, captureOnDisable ? 0.7f : 1.6f, captureOnDisable ? 1f : 2f);
         Assert.Equal(100, Saved.CurrentHealth);
+        bridge.gameObject.SetActive(true);
+        health.TakeDamage(10);
+        Assert.Equal(80, Saved.CurrentHealth);
     }
 
     [Theory]

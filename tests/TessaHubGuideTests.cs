@@ -97,9 +97,10 @@ public class TessaHubGuideTests : SceneTest
     }
 
     [Fact]
-    public void TourWithAPointDialogueUnsetStillEndsReading()
+    public void TourWithAPointDialogueUnsetAndNoArrivalDelayStillEndsReading()
     {
         Build(false, false);
+        Host.Set(tessa, "arrivalDelay", 0f);
         tessa.PlayOpeningSequence();
         PressE();
         PressE();

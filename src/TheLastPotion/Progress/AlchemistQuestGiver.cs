@@ -180,12 +180,13 @@ namespace TheLastPotion.Progress
             // progress changes in between, CompleteAlchemistConversation can reject the stale
             // plan.
             bool started = dialogueRunner.TryStartDialogue(dialogue, () => CompleteConversation(plan));
-            // The flag and the talking pose were set before the start attempt, so a refused start
-            // has to undo both.
+            // The flag, the talking pose and the started event came before the start attempt, so a
+            // refused start undoes the first two and closes the event pair.
             if (!started)
             {
                 conversationActive = false;
                 SetTalking(false);
+                onConversationFinished?.Invoke();
             }
         }
 

@@ -38,6 +38,16 @@ namespace TheLastPotion.Progress
             CaptureNow();
         }
 
+        private void OnEnable()
+        {
+            // Start subscribes the first time; after that, an enable attaches again the handlers
+            // that OnDisable took off.
+            if (manager != null)
+            {
+                Subscribe();
+            }
+        }
+
         public static void CaptureActivePlayerIfPresent()
         {
             PlayerProgressBridge bridge = FindFirstObjectByType<PlayerProgressBridge>();
