@@ -239,7 +239,7 @@ public sealed class TessaHubGuide : MonoBehaviour
 
         // Index 3 lies outside the three tour points, which keeps TickWaitingForPlayer from
         // starting a tour dialogue.
-        currentTourPointIndex = 3;
+        currentTourPointIndex = tourPoints.Length;
         State = TessaGuideState.Reading;
         SetWalking(false);
         SetReading(true);
@@ -307,7 +307,7 @@ public sealed class TessaHubGuide : MonoBehaviour
         // Completion is saved when she sets off toward the final point, not when she arrives.
         // After a reload she therefore appears already reading.
         progressManager.MarkHubTutorialCompleted();
-        currentTourPointIndex = 3;
+        currentTourPointIndex = tourPoints.Length;
         State = TessaGuideState.MovingToReadingPoint;
         SetReading(false);
         SetBookReadingState(false);
@@ -455,7 +455,7 @@ public sealed class TessaHubGuide : MonoBehaviour
             return;
 
         // Only tour points 0..2 have dialogues; index 3 means the final point.
-        if (currentTourPointIndex < 0 || currentTourPointIndex >= 3)
+        if (currentTourPointIndex < 0 || currentTourPointIndex >= tourPoints.Length)
             return;
 
         if (dialogueRunner != null && dialogueRunner.IsRunning)
@@ -485,7 +485,7 @@ public sealed class TessaHubGuide : MonoBehaviour
 
         // Point 2 is the last tour point. After its dialogue she heads to the reading point
         // instead of index 3.
-        if (currentTourPointIndex >= 2)
+        if (currentTourPointIndex >= tourPoints.Length - 1)
             FinishTutorialAndMoveToReadingPoint();
         else
             MoveToTourPoint(currentTourPointIndex + 1);
