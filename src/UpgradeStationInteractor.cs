@@ -1,3 +1,4 @@
+using TheLastPotion.Progress;
 using TMPro;
 using UnityEngine;
 
@@ -31,7 +32,7 @@ public sealed class UpgradeStationInteractor : MonoBehaviour
 
     private PlayerInputReader playerInput;
     private PlayerStoryLock playerStoryLock;
-    private TheLastPotion.Progress.ProgressManager progressManager;
+    private ProgressManager progressManager;
     private DialogueUI sharedDialogueUI;
     private DialogueData runtimeFirstMeetingDialogue;
     private DialogueData runtimeRepeatDialogue;
@@ -68,7 +69,7 @@ public sealed class UpgradeStationInteractor : MonoBehaviour
 
     private void Awake()
     {
-        progressManager = TheLastPotion.Progress.ProgressManager.EnsureInstance();
+        progressManager = ProgressManager.EnsureInstance();
         ResolveWindow();
         ResolvePromptReferences();
         ResolveBlacksmithReferences();
@@ -200,7 +201,7 @@ public sealed class UpgradeStationInteractor : MonoBehaviour
     {
         if (progressManager == null)
         {
-            progressManager = TheLastPotion.Progress.ProgressManager.EnsureInstance();
+            progressManager = ProgressManager.EnsureInstance();
         }
 
         ResolveBlacksmithReferences();

@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Events;
 
 namespace TheLastPotion.Progress
 {
@@ -12,10 +13,10 @@ namespace TheLastPotion.Progress
         [SerializeField, Min(0)] private int questIndex;
 
         [Header("Результат взаимодействия")]
-        [SerializeField] private UnityEngine.Events.UnityEvent onPotionDelivered;
-        [SerializeField] private UnityEngine.Events.UnityEvent onWrongQuestTarget;
-        [SerializeField] private UnityEngine.Events.UnityEvent onNoActiveDelivery;
-        [SerializeField] private UnityEngine.Events.UnityEvent onQuestAlreadyCompleted;
+        [SerializeField] private UnityEvent onPotionDelivered;
+        [SerializeField] private UnityEvent onWrongQuestTarget;
+        [SerializeField] private UnityEvent onNoActiveDelivery;
+        [SerializeField] private UnityEvent onQuestAlreadyCompleted;
 
         public int QuestIndex => questIndex;
 

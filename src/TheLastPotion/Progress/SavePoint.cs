@@ -1,4 +1,6 @@
+using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 
 namespace TheLastPotion.Progress
@@ -18,7 +20,7 @@ namespace TheLastPotion.Progress
         [SerializeField] private PlayerInputReader playerInputReader;
         [SerializeField] private PlayerStoryLock playerStoryLock;
         [SerializeField] private GameObject interactionPromptRoot;
-        [SerializeField] private TMPro.TMP_Text interactionPromptText;
+        [SerializeField] private TMP_Text interactionPromptText;
 
         [SerializeField]
         private string interactionPromptMessage = "Нажмите [E], чтобы сохранить игру";
@@ -30,7 +32,7 @@ namespace TheLastPotion.Progress
 
         [Header("Уведомление")]
         [SerializeField] private SaveNotificationUI saveNotification;
-        [SerializeField] private UnityEngine.Events.UnityEvent onGameSaved;
+        [SerializeField] private UnityEvent onGameSaved;
 
         private bool playerInside;
         private float nextAllowedSaveTime;
