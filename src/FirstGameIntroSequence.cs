@@ -125,7 +125,7 @@ public sealed class FirstGameIntroSequence : MonoBehaviour
 
         if (tessaHubGuide != null)
         {
-            tessaHubGuide.PlayOpeningSequence(null);
+            tessaHubGuide.PlayOpeningSequence();
         }
     }
 

@@ -72,7 +72,7 @@ namespace TheLastPotion.Progress
                 snapshot.CurrentAbility,
                 snapshot.MaxAbility,
                 snapshot.AbilityRecoveryDelayRemaining);
-            // Upgrades are applied after the base values and before the arrow count, presumably
+            // Upgrades are applied after the base values and before the arrow count,
             // because the quiver level can change the arrow capacity.
             stealthAbility?.ApplyUpgradeProgress(
                 manager.StealthDurationUpgradeLevel,

@@ -8,16 +8,14 @@ namespace TheLastPotion.Progress
     /// <summary>
     /// Единственный источник правды для сохранений и сюжетного прогресса.
     /// </summary>
+    // DefaultExecutionOrder(-1000) makes this Awake run before scripts with the default order,
+    // so Instance is set before they use it.
     [DefaultExecutionOrder(-1000)]
     [DisallowMultipleComponent]
     public sealed class ProgressManager : MonoBehaviour
     {
         public static ProgressManager Instance { get; private set; }
 
-        /// <summary>
-        /// DefaultExecutionOrder(-1000) makes this Awake run before scripts with the default order,
-        /// so Instance is set before they use it.
-        /// </summary>
         [Header("Сохранение")]
         [SerializeField] private string saveFileName = "the_last_potion_progress.json";
         [SerializeField] private bool loadSaveOnAwake = true;
